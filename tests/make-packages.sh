@@ -1,7 +1,7 @@
 #!/bin/bash
 # Makes the test packages in folder $1: a test root with the subject that Verify.cs trusts, its
-# certificates, and Windows Installer packages built by msibuild and signed by osslsigncode, each
-# timestamped locally by a test timestamping certificate. roots.pem holds the roots to trust.
+# certificates, and Windows Installer packages built by msibuild and signed by osslsigncode, all but
+# one timestamped locally by a test timestamping certificate. roots.pem holds the roots to trust.
 set -e
 cd "$1"
 cert() { # name subject issuer [-addext extension]...
@@ -27,7 +27,6 @@ cat root.pem otherroot.pem > roots.pem
 msi() { # name property=value...
   local name=$1 row
   shift
-  rm -f $name.unsigned.msi
   msibuild $name.unsigned.msi -q 'CREATE TABLE `Property` (`Property` CHAR(72) NOT NULL, `Value` LONGCHAR NOT NULL LOCALIZABLE PRIMARY KEY `Property`)'
   for row in "$@"; do
     msibuild $name.unsigned.msi -q "INSERT INTO \`Property\` (\`Property\`, \`Value\`) VALUES ('${row%%=*}', '${row#*=}')"
