@@ -250,7 +250,7 @@ namespace Obdabex.Gate.Setup
                 // query text.
                 Check(MsiDatabaseOpenView(database, "SELECT `Value` FROM `Property` WHERE `Property` = ?", out view), "Eigenschaft " + name + " nicht lesbar");
                 try {
-                    var parameters = new IntPtr((long)MsiCreateRecord(1));
+                    var parameters = new IntPtr(MsiCreateRecord(1));
                     try {
                         Check(MsiRecordSetString(parameters, 1, name), "Eigenschaft " + name + " nicht lesbar");
                         Check(MsiViewExecute(view, parameters), "Eigenschaft " + name + " nicht lesbar");
