@@ -9,6 +9,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 
 namespace Obdabex.Gate.Setup
@@ -201,7 +202,7 @@ namespace Obdabex.Gate.Setup
                 var providerCertificate = (CryptProviderCert)Marshal.PtrToStructure(certificatePointer, typeof(CryptProviderCert));
                 // Gives the subject and issuer as distinguished-name strings, which the regexes
                 // test.
-                using (var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(providerCertificate.Cert)) {
+                using (var certificate = new X509Certificate2(providerCertificate.Cert)) {
                     if (!ObdabexPublisher.IsMatch(certificate.Subject) || !ObdabexCountry.IsMatch(certificate.Subject)) {
                         throw new InvalidDataException("Die geladene Datei ist nicht von der OBDABEX GmbH signiert (Herausgeber: " + certificate.Subject + ").");
                     }
@@ -214,7 +215,7 @@ namespace Obdabex.Gate.Setup
                         throw new InvalidDataException("Die Zertifikatskette der Signatur fehlt.");
                     }
 
-                    using (var chain = new System.Security.Cryptography.X509Certificates.X509Chain(providerSigner.ChainContext)) {
+                    using (var chain = new X509Chain(providerSigner.ChainContext)) {
                         // The last chain element is the root. Its subject must equal the constant
                         // exactly, and an empty chain is rejected.
                         if (chain.ChainElements.Count == 0
