@@ -129,11 +129,11 @@ namespace Obdabex.Gate.Setup
                 throw new InvalidDataException("Die geladene Datei gehört nicht zu OBDABEX Gate für JTL-Wawi.");
             }
 
-            if (!Version.TryParse(packageVersion, out var paketVersion)
-                || !Version.TryParse(version, out var geforderteVersion)
-                || paketVersion.Major != geforderteVersion.Major
-                || paketVersion.Minor != geforderteVersion.Minor
-                || Math.Max(paketVersion.Build, 0) != Math.Max(geforderteVersion.Build, 0)) {
+            if (!Version.TryParse(packageVersion, out var parsedPackageVersion)
+                || !Version.TryParse(version, out var offeredVersion)
+                || parsedPackageVersion.Major != offeredVersion.Major
+                || parsedPackageVersion.Minor != offeredVersion.Minor
+                || Math.Max(parsedPackageVersion.Build, 0) != Math.Max(offeredVersion.Build, 0)) {
                 throw new InvalidDataException($"Die geladene Datei enthält Version {packageVersion}, angeboten ist {version}.");
             }
         }
